@@ -7,12 +7,12 @@ static class BootstrapUpdater
     internal const string MutexName="Local\\QuataLin-7D9A909A-517D-41D1-A82A-E535D4F098CC";
     const long MaxExecutableBytes=512L*1024*1024;
     const int MaxEvidenceBytes=12*1024*1024;
-    static readonly JsonSerializerOptions Json=new(){PropertyNameCaseInsensitive=true,WriteIndented=true};
+    internal static readonly JsonSerializerOptions Json=new(){PropertyNameCaseInsensitive=true,WriteIndented=true};
     internal static Version ParseVersion(string value){if(!Regex.IsMatch(value??"",@"\A[0-9]+\.[0-9]+\.[0-9]+(?:\.[0-9]+)?\z")||!Version.TryParse(value,out var v))throw new InvalidDataException("Invalid launcher version.");return new(v.Major,v.Minor,v.Build,Math.Max(0,v.Revision));}
     internal static bool DescriptorsEqual(LauncherUpdateDocument a,LauncherUpdateDocument b)=>JsonSerializer.Serialize(a,Json)==JsonSerializer.Serialize(b,Json);
     internal static void ValidateDescriptor(LauncherUpdateDocument d,DateTimeOffset publication)
     { ParseVersion(d.Version);if(d.Schema!=1||d.Purpose!="quatalin"||d.Platform!="win-x64"||d.PublishedAtUtc==default||d.PublishedAtUtc!=publication||d.Size<=0||d.Size>MaxExecutableBytes||!Regex.IsMatch(d.Sha256,@"\A[0-9A-Fa-f]{64}\z"))throw new InvalidDataException("Invalid signed launcher descriptor.");ValidateArtifactUri(d.Url); }
-    static Uri ValidateArtifactUri(string value)
+    internal static Uri ValidateArtifactUri(string value)
     {
         if(!Uri.TryCreate(value,UriKind.Absolute,out var u))throw new InvalidDataException("Invalid bootstrap URI.");
         bool local=Environment.GetEnvironmentVariable("QUATALIN_ALLOW_LOCAL_TEST")=="1"&&u.IsLoopback&&u.Scheme==Uri.UriSchemeHttp;
@@ -29,7 +29,8 @@ static class BootstrapUpdater
     static T ReadJson<T>(string p,int maximum=12*1024*1024){NoReparse(p);if(new FileInfo(p).Length>maximum)throw new InvalidDataException("Bootstrap metadata too large.");return JsonSerializer.Deserialize<T>(File.ReadAllBytes(p),Json)??throw new InvalidDataException("Empty bootstrap metadata.");}
     static void WriteNew(string path,byte[] bytes){NoReparse(path);using var stream=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None);stream.Write(bytes);stream.Flush(true);}
     static void WriteJsonNew(string path,object value)=>WriteNew(path,JsonSerializer.SerializeToUtf8Bytes(value,Json));
-    static void AtomicJson(string path,object value){NoReparse(path);var temp=path+"."+Guid.NewGuid().ToString("N")+".tmp";WriteJsonNew(temp,value);if(File.Exists(path))File.Replace(temp,path,null);else File.Move(temp,path);}
+    static void AtomicJson(string path,object value)=>AtomicWrite(path,JsonSerializer.SerializeToUtf8Bytes(value,Json));
+    internal static void AtomicWrite(string path,byte[] bytes){NoReparse(path);var temp=path+"."+Guid.NewGuid().ToString("N")+".tmp";WriteNew(temp,bytes);if(File.Exists(path))File.Replace(temp,path,null);else File.Move(temp,path);}
     static BootstrapState ReadState(string root)=>File.Exists(StatePath(root))?ReadJson<BootstrapState>(StatePath(root),16384):new();
 
     internal static void ValidateFloor(LauncherUpdateDocument d,BootstrapState s,Version installed)
@@ -43,14 +44,16 @@ static class BootstrapUpdater
         var sig=JsonSerializer.Deserialize<SignatureDocument>(signature,Json)??throw new InvalidDataException("Missing signature.");
         SecurityVerifier.VerifyManifest(manifest,sig,proof.ManifestSha256);
         var m=JsonSerializer.Deserialize<LauncherManifest>(manifest,Json)??throw new InvalidDataException("Missing manifest.");
-        if((m.Schema!=1&&m.Schema!=2)||m.Channel!="beta"||!Regex.IsMatch(m.Version,@"\A[0-9]{4}\.[0-9]{2}\.[0-9]{2}-beta\.[0-9]+\z")||m.LauncherUpdate==null)throw new InvalidDataException("Manifest has no supported bootstrap update.");
+        if(!IsSupported(m)||m.LauncherUpdate==null)throw new InvalidDataException("Manifest has no supported bootstrap update.");
         ValidateDescriptor(m.LauncherUpdate,m.PublishedAtUtc);return m.LauncherUpdate;
     }
-    static DateTimeOffset? ClientFloor(string root)
-    {
-        var statePath=Environment.GetEnvironmentVariable("QUATALIN_ALLOW_LOCAL_TEST")=="1"&&string.Equals(Environment.GetEnvironmentVariable("QUATALIN_INSTALL_ROOT"),root,StringComparison.OrdinalIgnoreCase)?
+    internal static bool IsSupported(LauncherManifest m)=>(m.Schema==1||m.Schema==2)&&m.Channel=="beta"&&Regex.IsMatch(m.Version,@"\A[0-9]{4}\.[0-9]{2}\.[0-9]{2}-beta\.[0-9]+\z");
+    internal static string ClientStatePath(string root)=>Environment.GetEnvironmentVariable("QUATALIN_ALLOW_LOCAL_TEST")=="1"&&string.Equals(Environment.GetEnvironmentVariable("QUATALIN_INSTALL_ROOT"),root,StringComparison.OrdinalIgnoreCase)?
             Path.Combine(root,"launcher-test-state.json"):
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Rallefen","Launcher","state.json");
+            Path.Combine(LauncherLog.Folder,"state.json");
+    internal static DateTimeOffset? ClientFloor(string root)
+    {
+        var statePath=ClientStatePath(root);
         return File.Exists(statePath)?ReadJson<LauncherState>(statePath,65536).LastAcceptedPublishedAtUtc:null;
     }
     static void CheckClientFloor(string root,LauncherUpdateDocument descriptor){var floor=ClientFloor(root);if(floor!=null&&descriptor.PublishedAtUtc<floor.Value)throw new InvalidDataException("Bootstrap evidence predates accepted client publication.");}

@@ -26,14 +26,14 @@ internal static class SecurityVerifier
       throw new InvalidDataException("O hash SHA-256 do manifesto nao corresponde ao canal assinado.");
 
     if (signature.Schema != 1 ||
-        !string.Equals(signature.Algorithm, "ECDSA_P256_SHA256_P1363", StringComparison.Ordinal))
+        !string.Equals(signature.Algorithm, SecurityConstants.SignatureAlgorithm, StringComparison.Ordinal))
       throw new InvalidDataException("O algoritmo da assinatura do manifesto nao e suportado.");
 
     byte[] publicKeyDer;
     byte[] signatureBytes;
     try
     {
-      publicKeyDer = Convert.FromBase64String("MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEUDqG8QCzTKOR12sI0GCh5GbbY1QcD48TULsdzb2tcZWeQ2PRFGBpsx3Q/cr4s2CFL7m/GFohnCOS1cGGPB41eA==");
+      publicKeyDer = Convert.FromBase64String(SecurityConstants.PublicKeySpkiBase64);
       signatureBytes = Convert.FromBase64String(signature.Signature);
     }
     catch (FormatException exception)
