@@ -26,7 +26,7 @@ static class BootstrapUpdater
     static string? ExistingHash(string p){NoReparse(p);return File.Exists(p)?Hash(p):null;}
     static bool OptionalHashEquals(string? a,string? b)=>a!=null?b!=null&&SameHash(a,b):b==null;
     static string StatePath(string root)=>Path.Combine(root,"Updates","bootstrap-state.json");
-    static T ReadJson<T>(string p,int maximum=12*1024*1024){NoReparse(p);if(new FileInfo(p).Length>maximum)throw new InvalidDataException("Bootstrap metadata too large.");return JsonSerializer.Deserialize<T>(File.ReadAllBytes(p),Json)??throw new InvalidDataException("Empty bootstrap metadata.");}
+    static T ReadJson<T>(string p,int maximum=MaxEvidenceBytes){NoReparse(p);if(new FileInfo(p).Length>maximum)throw new InvalidDataException("Bootstrap metadata too large.");return JsonSerializer.Deserialize<T>(File.ReadAllBytes(p),Json)??throw new InvalidDataException("Empty bootstrap metadata.");}
     static void WriteNew(string path,byte[] bytes){NoReparse(path);using var stream=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.None);stream.Write(bytes);stream.Flush(true);}
     static void WriteJsonNew(string path,object value)=>WriteNew(path,JsonSerializer.SerializeToUtf8Bytes(value,Json));
     static void AtomicJson(string path,object value)=>AtomicWrite(path,JsonSerializer.SerializeToUtf8Bytes(value,Json));

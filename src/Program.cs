@@ -33,7 +33,7 @@ static class Program
       return;
     }
 
-    using var mutex = new Mutex(true, "Local\\QuataLin-7D9A909A-517D-41D1-A82A-E535D4F098CC", out bool isFirstInstance);
+    using var mutex = new Mutex(true, BootstrapUpdater.MutexName, out bool isFirstInstance);
     if (!isFirstInstance)
     {
       if (args.Any(argument => argument.StartsWith("--headless-", StringComparison.OrdinalIgnoreCase)))
