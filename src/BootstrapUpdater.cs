@@ -60,8 +60,8 @@ static class BootstrapUpdater
     internal static async Task PrepareIfNeededAsync(string root,byte[] manifestBytes,byte[] signatureBytes,string manifestSha256,bool allowUpdate,CancellationToken token)
     {
         var proof=new BootstrapEvidence{ManifestBase64=Convert.ToBase64String(manifestBytes),SignatureBase64=Convert.ToBase64String(signatureBytes),ManifestSha256=manifestSha256};
-        var manifest0=JsonSerializer.Deserialize<LauncherManifest>(manifestBytes,Json)??throw new InvalidDataException("Missing manifest.");
-        if(manifest0.LauncherUpdate==null)return;
+        var manifest=JsonSerializer.Deserialize<LauncherManifest>(manifestBytes,Json)??throw new InvalidDataException("Missing manifest.");
+        if(manifest.LauncherUpdate==null)return;
         var d=VerifyEvidence(proof);root=Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));NoReparse(root);
         string destination=Path.Combine(root,"QuataLin.exe");var installed=ExecutableVersion(destination);ValidateFloor(d,ReadState(root),installed);CheckClientFloor(root,d);
         if(ParseVersion(d.Version)==installed){if(!SameHash(Hash(destination),d.Sha256))throw new InvalidDataException("Installed launcher has a different hash at the same version.");return;}
@@ -79,9 +79,9 @@ static class BootstrapUpdater
         }
         VerifyArtifact(partial,d);File.Move(partial,candidate);
         string parent=Environment.ProcessPath??throw new InvalidOperationException("Process identity unavailable.");
-        using var exact=Process.GetCurrentProcess();
-        var request=new BootstrapRequest{Evidence=proof,BeforeSha256=Hash(destination),BeforeVersion=installed.ToString(),BeforePointerSha256=ExistingHash(Path.Combine(root,"active-game.txt")),ParentPid=exact.Id,
-            ParentStartUtcTicks=exact.StartTime.ToUniversalTime().Ticks,ParentExecutable=Path.GetFullPath(parent),ParentSha256=Hash(parent)};
+        using var currentProcess=Process.GetCurrentProcess();
+        var request=new BootstrapRequest{Evidence=proof,BeforeSha256=Hash(destination),BeforeVersion=installed.ToString(),BeforePointerSha256=ExistingHash(Path.Combine(root,"active-game.txt")),ParentPid=currentProcess.Id,
+            ParentStartUtcTicks=currentProcess.StartTime.ToUniversalTime().Ticks,ParentExecutable=Path.GetFullPath(parent),ParentSha256=Hash(parent)};
         if(!SamePath(parent,destination))
         {
             using var service=new UpdateService(root);string active=Path.Combine(service.GameDirectory,"QuataLin.exe");
